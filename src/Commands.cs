@@ -133,9 +133,9 @@ namespace CommandUtils
                     foreach (FileInfo xmlFile in directoryLevel.EnumerateFiles(Commands_FILE_Prefix + "*" + Commands_FILE_Ext_XML, SearchOption.TopDirectoryOnly))
                     {
                         LogWrapper.Logger.Info("The full path of the xml file:" + xmlFile.FullName + ".");
-                        // The counter allows MAXIMUM_XML_COUNT + 1 files (5001) before stopping,
-                        // which bounds work on a flooded folder.
-                        if (index <= MAXIMUM_XML_COUNT)
+                        // The counter allows MAXIMUM_XML_COUNT files before stopping, which
+                        // bounds work on a flooded folder.
+                        if (index < MAXIMUM_XML_COUNT)
                         {
                             index ++ ;
                             LogWrapper.Logger.Info(string.Format("The index of the xml file:{0}.", index));
@@ -239,8 +239,8 @@ namespace CommandUtils
             {
                 string xmlPath = Path.Combine(Path.Combine(dsppath, Commands_XML_SRC_PATH), fileName);
 
-                // A failed serialize still attempts signing; either failure makes the result
-                // false, but an exception leaves it true.
+                // A failed serialize still attempts signing; either failure, or an exception,
+                // makes the result false.
                 if (!XMLHelper.Serialize(commandInfo, xmlPath, true))
                 {
                     createResult = false;
@@ -253,6 +253,7 @@ namespace CommandUtils
             }
             catch (Exception e)
             {
+                createResult = false;
                 LogWrapper.Logger.Error("Commands mount_dellsupport failed with exception:" + e);
             }
 
@@ -302,6 +303,7 @@ namespace CommandUtils
             }
             catch (Exception e)
             {
+                createResult = false;
                 LogWrapper.Logger.Error("Commands mount_dellsupport failed with exception:" + e);
             }
 

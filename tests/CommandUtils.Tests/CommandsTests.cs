@@ -92,6 +92,30 @@ namespace CommandUtils.Tests
         }
 
         [Fact]
+        public void CreateFiles_ReturnFalseWhenAnExceptionEndsThem()
+        {
+            Assert.False(Commands.CreateCommandFile(Command("x", "2020-01-01"), null, true));
+
+            // A file where the result folder should be created makes creating it throw.
+            string resultFolder = Path.Combine(Commands.Command_Result_XML_PATH, CommandFolder);
+            if (Directory.Exists(resultFolder))
+            {
+                Directory.Delete(resultFolder, true);
+            }
+            Directory.CreateDirectory(Commands.Command_Result_XML_PATH);
+            File.WriteAllText(resultFolder, "");
+            try
+            {
+                Assert.False(Commands.CreateCommandResultFile("x", "1"));
+                Assert.Empty(Directory.GetFiles(Commands.Command_Result_XML_PATH, "*.xml", SearchOption.AllDirectories));
+            }
+            finally
+            {
+                File.Delete(resultFolder);
+            }
+        }
+
+        [Fact]
         public void CreateCommandResultFile_WritesResultThatReadsBack()
         {
             DateTime before = DateTime.Now.AddSeconds(-1);
