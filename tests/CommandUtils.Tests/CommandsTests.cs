@@ -139,5 +139,99 @@ namespace CommandUtils.Tests
             Assert.True(Commands.DeleteAllCommandFile(dsppath));
             Assert.Empty(Entries(dsppath));
         }
+
+        [Theory]
+        [InlineData("changed")]
+        [InlineData("unsigned")]
+        [InlineData("empty")]
+        public void GetCommandInfo_SkipsCommandsWithoutValidSignature(string fault)
+        {
+            string dsppath = NewDsp();
+            Write(dsppath, Command("valid", "2020-01-01"), "cmd_1000");
+            string xml = Write(dsppath, Command("bad", "2021-01-01"), "cmd_2000");
+            if (fault == "changed")
+            {
+                File.AppendAllText(xml, " ");
+            }
+            else if (fault == "unsigned")
+            {
+                File.Delete(Path.ChangeExtension(xml, ".sig"));
+            }
+            else
+            {
+                File.WriteAllText(xml, "");
+            }
+
+            Assert.Equal("valid", Commands.GetCommandInfo(dsppath, true).Name);
+        }
+
+        [Fact]
+        public void GetCommandInfo_FiltersByNameIgnoringCase()
+        {
+            string dsppath = NewDsp();
+            Write(dsppath, Command("feature.snapshot", "2020-01-01"), "cmd_1000");
+            Write(dsppath, Command("feature.other", "2021-01-01"), "cmd_2000");
+
+            Assert.Equal("feature.snapshot", Commands.GetCommandInfo(dsppath, true, "FEATURE.Snapshot", false).Name);
+            Assert.Null(Commands.GetCommandInfo(dsppath, true, "feature.none", false));
+        }
+
+        [Theory]
+        [InlineData("OSMode")]
+        [InlineData("NoSuchMode")]
+        public void Commands_RefuseOutsideAllowedBootMode(string mode)
+        {
+            string dsppath = NewDsp();
+            Write(dsppath, Command("one", "2020-01-01"), "cmd_1000");
+            string results = Environment.GetEnvironmentVariable("MAIN_OS_PARTITION");
+            string[] before = Entries(dsppath).Concat(Directory.GetFiles(results, "*", SearchOption.AllDirectories)).ToArray();
+            Environment.SetEnvironmentVariable("SOS_BOOT_MODE", mode);
+            try
+            {
+                Assert.Null(Commands.GetCommandInfo(dsppath, true));
+                Assert.False(Commands.CreateCommandFile(Command("two", "2021-01-01"), dsppath));
+                Assert.False(Commands.CreateCommandResultFile("two", "0"));
+                Assert.False(Commands.DeleteAllCommandFile(dsppath));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SOS_BOOT_MODE", "SOSMode");
+            }
+            Assert.Equal(before, Entries(dsppath).Concat(Directory.GetFiles(results, "*", SearchOption.AllDirectories)));
+        }
+
+        [Fact]
+        public void Commands_AcceptMissingCommandFolder()
+        {
+            string dsppath = Directory.CreateTempSubdirectory().FullName;
+
+            Assert.Null(Commands.GetCommandInfo(dsppath, true));
+            Assert.True(Commands.DeleteAllCommandFile(dsppath));
+        }
+
+        [Fact]
+        public void GetCommandInfo_KeepsOtherFilesWhenAsked()
+        {
+            string dsppath = NewDsp();
+            Write(dsppath, Command("older", "2020-01-01"), "cmd_1000");
+            Write(dsppath, Command("newer", "2021-01-01"), "cmd_2000");
+            File.WriteAllText(Path.Combine(dsppath, CommandFolder, "stray.txt"), "x");
+            string[] before = Entries(dsppath);
+
+            Assert.Equal("newer", Commands.GetCommandInfo(dsppath, true, null, false).Name);
+            Assert.Equal(before, Entries(dsppath));
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("not a date")]
+        public void GetCommandInfo_PrefersDatedCommand(string created)
+        {
+            string dsppath = NewDsp();
+            Write(dsppath, Command("dated", "2000-01-01"), "cmd_1000");
+            Write(dsppath, Command("undated", created), "cmd_2000");
+
+            Assert.Equal("dated", Commands.GetCommandInfo(dsppath, true).Name);
+        }
     }
 }
