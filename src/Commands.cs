@@ -170,15 +170,33 @@ namespace CommandUtils
                             continue;
                         }
 
-                        // validate xml file
-                        if (!IsValidCommand(xmlFile.FullName, sigFilePath))
+                        // The signature is checked on a private copy, and the same copy is
+                        // deserialized, so a file replaced between the two reads is never trusted.
+                        CommandInfo ci;
+                        string xmlCopy = Path.GetTempFileName();
+                        try
                         {
-                            LogWrapper.Logger.Info("The signature of the xml file does not match the sig file." );
+                            File.Copy(xmlFile.FullName, xmlCopy, true);
+
+                            // validate xml file
+                            if (!IsValidCommand(xmlCopy, sigFilePath))
+                            {
+                                LogWrapper.Logger.Info("The signature of the xml file does not match the sig file." );
+                                continue;
+                            }
+
+                            // deserialize xml file to CommandInfo
+                            ci = XMLHelper.Deserialize<CommandInfo>(xmlCopy);
+                        }
+                        catch (Exception e)
+                        {
+                            LogWrapper.Logger.Error("The xml file " + xmlFile.FullName + " could not be copied: " + e.Message);
                             continue;
                         }
-                        
-                        // deserialize xml file to CommandInfo
-                        CommandInfo ci = XMLHelper.Deserialize<CommandInfo>(xmlFile.FullName);
+                        finally
+                        {
+                            FileUtils.DeleteFileQuietly(xmlCopy);
+                        }
 
                         if (ci != null)
                         {
@@ -230,14 +248,19 @@ namespace CommandUtils
 
             // generate random file name
             Random random = new Random();
-            // Produces a number between 1000 and 9998, so a name can repeat and an existing cmd
-            // file with that number is overwritten.
+            // Produces a number between 1000 and 9997; a name already taken is drawn again below.
             int seed = random.Next(random.Next(1000, 1999), random.Next(2000, 9999));
             string fileName = String.Format(Commands_FILE_NAME_XML, seed);
 
             try
             {
                 string xmlPath = Path.Combine(Path.Combine(dsppath, Commands_XML_SRC_PATH), fileName);
+
+                // Draw again while the name is taken, so no pending file is overwritten.
+                while (File.Exists(xmlPath))
+                {
+                    xmlPath = Path.Combine(Path.GetDirectoryName(xmlPath), String.Format(Commands_FILE_NAME_XML, random.Next(random.Next(1000, 1999), random.Next(2000, 9999))));
+                }
 
                 // A failed serialize still attempts signing; either failure, or an exception,
                 // makes the result false.
@@ -291,6 +314,13 @@ namespace CommandUtils
                 ci.CreatedStr = DateTime.Now.ToString();
                 ci.ResultCode = resultCode;
                 string xmlPath = Path.Combine(fullPath, fileName);
+
+                // Draw again while the name is taken, so no pending file is overwritten.
+                while (File.Exists(xmlPath))
+                {
+                    xmlPath = Path.Combine(Path.GetDirectoryName(xmlPath), String.Format(Commands_FILE_NAME_XML, random.Next(random.Next(1000, 1999), random.Next(2000, 9999))));
+                }
+
                 if (!XMLHelper.Serialize(ci, xmlPath, true))
                 {
                     createResult = false;
