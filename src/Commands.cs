@@ -150,7 +150,7 @@ namespace CommandUtils
                         // signature check; the sig file gets the same limit below.
                         if (xmlFile.Length == 0 || xmlFile.Length > XML_SIG_MAXIMUM_SIZE)
                         {
-                            double sizeInMB = Math.Round(xmlFile.Length * 1.0/1024/1024, 2);
+                            double sizeInMB = Math.Round(xmlFile.Length * 1.0 / Utils.SIZE_MB, 2);
                             LogWrapper.Logger.Info(string.Format("The size of the xml file {0} is {1}MB.", xmlFile.FullName, sizeInMB));
                             continue;
                         }
@@ -165,7 +165,7 @@ namespace CommandUtils
                         var commandSig = new FileInfo(sigFilePath);
                         if (commandSig.Length == 0 || commandSig.Length > XML_SIG_MAXIMUM_SIZE)
                         {
-                            double sizeInMB = Math.Round(commandSig.Length * 1.0/1024/1024, 2);
+                            double sizeInMB = Math.Round(commandSig.Length * 1.0 / Utils.SIZE_MB, 2);
                             LogWrapper.Logger.Info(string.Format("The size of the sig file {0} is {1}MB.", commandSig.FullName, sizeInMB));
                             continue;
                         }
