@@ -214,7 +214,7 @@ namespace CommandUtils
                                 DateTime.Compare(ci.Created, latestCommand.Created) > 0)
                             {
                                 latestCommand = ci;
-                                LatestXmlSig = Tuple.Create<string, string>(xmlFile.Name, Path.GetFileName(sigFilePath));
+                                LatestXmlSig = Tuple.Create(xmlFile.Name, Path.GetFileName(sigFilePath));
                             }
 						}
                         else
@@ -431,8 +431,7 @@ namespace CommandUtils
         /// <returns></returns>
         private static bool CreateCommandSignature(string commandFilePath)
         {
-            string signature = null;
-            signature = MBoxCipher.GetInstance().GetSignatureOfFileAsString(commandFilePath);
+            string signature = MBoxCipher.GetInstance().GetSignatureOfFileAsString(commandFilePath);
             // An empty signature leaves no sig file, so the command would later be rejected by
             // ReadCommandFiles.
             if (string.IsNullOrWhiteSpace(signature))
