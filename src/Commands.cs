@@ -127,10 +127,10 @@ namespace CommandUtils
 
                 try
                 {
-                    var directoryLevel = new DirectoryInfo(fullPath);
+                    var commandDirectory = new DirectoryInfo(fullPath);
 
                     int index = 0;
-                    foreach (FileInfo xmlFile in directoryLevel.EnumerateFiles(Commands_FILE_Prefix + "*" + Commands_FILE_Ext_XML, SearchOption.TopDirectoryOnly))
+                    foreach (FileInfo xmlFile in commandDirectory.EnumerateFiles(Commands_FILE_Prefix + "*" + Commands_FILE_Ext_XML, SearchOption.TopDirectoryOnly))
                     {
                         LogWrapper.Logger.Info("The full path of the xml file:" + xmlFile.FullName + ".");
                         // The counter allows MAXIMUM_XML_COUNT files before stopping, which
@@ -142,7 +142,7 @@ namespace CommandUtils
                         }
                         else
                         {
-                            LogWrapper.Logger.Info("The xml file read in the " + directoryLevel.FullName + " directory has reached the threshold.");
+                            LogWrapper.Logger.Info("The xml file read in the " + commandDirectory.FullName + " directory has reached the threshold.");
                             break;
                         }
 
