@@ -249,8 +249,8 @@ namespace CommandUtils
             // generate random file name
             Random random = new Random();
             // Produces a number between 1000 and 9997; a name already taken is drawn again below.
-            int seed = random.Next(random.Next(1000, 1999), random.Next(2000, 9999));
-            string fileName = String.Format(Commands_FILE_NAME_XML, seed);
+            int fileNumber = random.Next(random.Next(1000, 1999), random.Next(2000, 9999));
+            string fileName = String.Format(Commands_FILE_NAME_XML, fileNumber);
 
             try
             {
@@ -295,8 +295,8 @@ namespace CommandUtils
 
             // generate random file name
             Random random = new Random();
-            int seed = random.Next(random.Next(1000, 1999), random.Next(2000, 9999));
-            string fileName = String.Format(Commands_FILE_NAME_XML, seed);
+            int fileNumber = random.Next(random.Next(1000, 1999), random.Next(2000, 9999));
+            string fileName = String.Format(Commands_FILE_NAME_XML, fileNumber);
 
             try
             {
